@@ -1,0 +1,3 @@
+namespace PeldaTia.Models;
+
+public record DiagnosticReport(string FileName, string FullPath, DateTime ModifiedAt, long SizeBytes);

@@ -1,0 +1,6 @@
+namespace PeldaTia.Services;
+
+public interface IHtmlDiagnosticTextExtractor
+{
+    string? Extract(string htmlContent);
+}
