@@ -6,4 +6,5 @@ public interface IDiagnosticReportService
 {
     IReadOnlyList<DiagnosticReport> GetReports(DateOnly? date);
     DiagnosticReport? GetByFileName(string fileName);
+    IReadOnlyList<DateOnly> GetAvailableDates();
 }
