@@ -124,15 +124,15 @@ public partial class AiDiagnosticAnalysisService(
         var responseIdentifierMetrics = BuildResponseIdentifierMetrics(hideIdentifiers);
         var dataColumns = ExtractOuterDataColumns(extractedData);
         var repeatingRowsByColumnNo = ExtractRepeatingRowsByColumnNo(extractedData);
+        if (dataColumns.Count == 0)
+        {
+            dataColumns.Add("0", [extractedData]);
+        }
+
         foreach (var metric in responseIdentifierMetrics.Where(metric =>
                      int.TryParse(metric.AgentResponseCl, out _) && !dataColumns.ContainsKey(metric.AgentResponseCl!)))
         {
             dataColumns[metric.AgentResponseCl!] = new List<string>();
-        }
-
-        if (dataColumns.Count == 0)
-        {
-            dataColumns.Add("0", [extractedData]);
         }
 
         var agentResponseColumns = dataColumns
