@@ -11,8 +11,6 @@ namespace PeldaTia.Tests;
 
 public class AiTests
 {
-    private static readonly string Today = DateTime.Today.ToString("yyyyMMdd");
-
     [Fact]
     public async Task Settings_PutThenGet_ReturnsSavedPrompt()
     {
@@ -38,7 +36,7 @@ public class AiTests
     public async Task Summary_ListsMetricCards_Sanitized_Or404()
     {
         using var app = new TestApp();
-        app.WriteReport(Today, "srv01.html", TestApp.ReportHtml(extra: "<div class='metric-card'>Host<strong>srv01.contoso.local</strong></div>"));
+        app.WriteReport(TestApp.Today, "srv01.html", TestApp.ReportHtml(extra: "<div class='metric-card'>Host<strong>srv01.contoso.local</strong></div>"));
         var client = await app.SignedInClientAsync();
 
         var summary = await client.GetStringAsync("/api/ai/summary?file=srv01.html");
@@ -53,7 +51,7 @@ public class AiTests
     {
         using var app = new TestApp();
         var html = TestApp.ReportHtml();
-        app.WriteReport(Today, "srv01.html", html);
+        app.WriteReport(TestApp.Today, "srv01.html", html);
         var endpoint = new RecordingHandler("""{"Status":"SUCCESS","BusinessData":{"0":["ops@contoso.com"]}}""");
         using var withEndpoint = app.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
             s.AddHttpClient(Options.DefaultName).ConfigurePrimaryHttpMessageHandler(() => endpoint)));

@@ -7,8 +7,6 @@ namespace PeldaTia.Tests;
 
 public class PagesTests
 {
-    private static readonly string Today = DateTime.Today.ToString("yyyyMMdd");
-
     [Fact]
     public async Task Logout_ClearsCookie_AndRedirectsToLogin()
     {
@@ -26,9 +24,7 @@ public class PagesTests
     public async Task Dashboard_ListsUploadedReport_WithItsLinks()
     {
         using var app = new TestApp();
-        var upload = new HttpRequestMessage(HttpMethod.Post, "/api/upload-report?fileName=srv01.html") { Content = new StringContent(TestApp.ReportHtml()) };
-        upload.Headers.Add("X-Upload-Token", "tok");
-        await app.CreateClient().SendAsync(upload);
+        await TestApp.UploadAsync(app.CreateClient(), "srv01.html", "tok");
         var client = await app.SignedInClientAsync();
 
         var html = await client.GetStringAsync($"/Dashboard?date={DateTime.Today:yyyy-MM-dd}");
@@ -43,7 +39,7 @@ public class PagesTests
     public async Task ReportPage_ShowsParsedFields_OrNotFound()
     {
         using var app = new TestApp();
-        app.WriteReport(Today, "srv01.html", TestApp.ReportHtml());
+        app.WriteReport(TestApp.Today, "srv01.html", TestApp.ReportHtml());
         var client = await app.SignedInClientAsync();
 
         var html = await client.GetStringAsync("/Report?file=srv01.html");
@@ -58,8 +54,8 @@ public class PagesTests
     public async Task KpisPage_CountsServersAndCriticals()
     {
         using var app = new TestApp();
-        app.WriteReport(Today, "a.html", TestApp.ReportHtml("SRV01"));
-        app.WriteReport(Today, "b.html", TestApp.ReportHtml("SRV02", extra: "<td class='bad'>x</td>"));
+        app.WriteReport(TestApp.Today, "a.html", TestApp.ReportHtml("SRV01"));
+        app.WriteReport(TestApp.Today, "b.html", TestApp.ReportHtml("SRV02", extra: "<td class='bad'>x</td>"));
         var client = await app.SignedInClientAsync();
 
         var html = await client.GetStringAsync("/Kpis");
@@ -74,9 +70,9 @@ public class PagesTests
     {
         using var app = new TestApp();
         var ok = TestApp.ReportHtml(alerts: "<ul></ul>");
-        app.WriteReport(Today, "old.html", TestApp.ReportHtml("srv01", freeRam: "6 GB", generated: "2026-12-13 07:00:00", extra: "<p class='bad'>x</p>"));
-        app.WriteReport(Today, "new.html", ok.Replace("<td>64</td>", "<td>16</td>").Replace("12,5 GB", "6 GB"));
-        app.WriteReport(Today, "other.html", ok.Replace("SRV01", "SRV02").Replace("12,5 GB", "62 GB"));
+        app.WriteReport(TestApp.Today, "old.html", TestApp.ReportHtml("srv01", freeRam: "6 GB", generated: "2026-12-13 07:00:00", extra: "<p class='bad'>x</p>"));
+        app.WriteReport(TestApp.Today, "new.html", ok.Replace("<td>64</td>", "<td>16</td>").Replace("12,5 GB", "6 GB"));
+        app.WriteReport(TestApp.Today, "other.html", ok.Replace("SRV01", "SRV02").Replace("12,5 GB", "62 GB"));
 
         var model = new KpisModel(app.Services.GetRequiredService<IDiagnosticReportService>());
         model.OnGet();

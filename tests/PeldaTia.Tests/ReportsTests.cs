@@ -7,8 +7,6 @@ namespace PeldaTia.Tests;
 
 public class ReportsTests
 {
-    private static readonly string Today = DateTime.Today.ToString("yyyyMMdd");
-
     [Fact]
     public async Task Login_RejectsWrongPassword_AndSignsInToLocalReturnUrlOnly()
     {
@@ -42,18 +40,13 @@ public class ReportsTests
         var client = app.CreateClient();
         var old = app.WriteReport(DateTime.Today.AddDays(-20).ToString("yyyyMMdd"), "viejo.html", "x");
 
-        async Task<HttpStatusCode> Upload(string name, string token)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, $"/api/upload-report?fileName={name}") { Content = new StringContent(TestApp.ReportHtml()) };
-            request.Headers.Add("X-Upload-Token", token);
-            return (await client.SendAsync(request)).StatusCode;
-        }
+        async Task<HttpStatusCode> Upload(string name, string token) => (await TestApp.UploadAsync(client, name, token)).StatusCode;
 
         Assert.Equal(HttpStatusCode.Unauthorized, await Upload("a.html", "mal"));
         Assert.Equal(HttpStatusCode.BadRequest, await Upload("a.txt", "tok"));
         Assert.Equal(HttpStatusCode.OK, await Upload("../srv01.html", "tok"));
 
-        Assert.Equal(TestApp.ReportHtml(), File.ReadAllText(Path.Combine(app.ReportsRoot, Today, "srv01.html")));
+        Assert.Equal(TestApp.ReportHtml(), File.ReadAllText(Path.Combine(app.ReportsRoot, TestApp.Today, "srv01.html")));
         Assert.False(Directory.Exists(Path.GetDirectoryName(old)));
     }
 
@@ -61,7 +54,7 @@ public class ReportsTests
     public async Task ApiReports_ReturnsParsedReportsOfTheDay()
     {
         using var app = new TestApp();
-        app.WriteReport(Today, "srv01.html", TestApp.ReportHtml());
+        app.WriteReport(TestApp.Today, "srv01.html", TestApp.ReportHtml());
         app.WriteReport("20200101", "srv02.html", TestApp.ReportHtml("SRV02"));
         var client = await app.SignedInClientAsync();
 
@@ -79,7 +72,7 @@ public class ReportsTests
     public async Task RawReport_ServesTheFile_And404ForUnknownName()
     {
         using var app = new TestApp();
-        app.WriteReport(Today, "srv01.html", TestApp.ReportHtml());
+        app.WriteReport(TestApp.Today, "srv01.html", TestApp.ReportHtml());
         var client = await app.SignedInClientAsync();
 
         var response = await client.GetAsync("/raw-report?file=srv01.html");
@@ -93,11 +86,11 @@ public class ReportsTests
     {
         using var app = new TestApp();
         var service = app.Services.GetRequiredService<IDiagnosticReportService>();
-        app.WriteReport(Today, "ok.html", TestApp.ReportHtml("OK1", alerts: "<ul></ul>"));
-        app.WriteReport(Today, "alert.html", TestApp.ReportHtml("AL1"));
-        app.WriteReport(Today, "cpu.html", TestApp.ReportHtml("CPU1", cpu: "80 %", alerts: "<ul></ul>"));
-        app.WriteReport(Today, "ram.html", TestApp.ReportHtml("RAM1", freeRam: "8 GB", alerts: "<ul></ul>"));
-        app.WriteReport(Today, "bad.html", TestApp.ReportHtml("BAD1", alerts: "<ul></ul>", extra: "<span class=\"bad\">x</span>"));
+        app.WriteReport(TestApp.Today, "ok.html", TestApp.ReportHtml("OK1", alerts: "<ul></ul>"));
+        app.WriteReport(TestApp.Today, "alert.html", TestApp.ReportHtml("AL1"));
+        app.WriteReport(TestApp.Today, "cpu.html", TestApp.ReportHtml("CPU1", cpu: "80 %", alerts: "<ul></ul>"));
+        app.WriteReport(TestApp.Today, "ram.html", TestApp.ReportHtml("RAM1", freeRam: "8 GB", alerts: "<ul></ul>"));
+        app.WriteReport(TestApp.Today, "bad.html", TestApp.ReportHtml("BAD1", alerts: "<ul></ul>", extra: "<span class=\"bad\">x</span>"));
 
         string Severity(string file) => service.GetByFileName(file)!.Severity;
         Assert.Equal("OK", Severity("ok.html"));
@@ -113,7 +106,7 @@ public class ReportsTests
     {
         using var app = new TestApp();
         var service = app.Services.GetRequiredService<IDiagnosticReportService>();
-        app.WriteReport(Today, "diagnostico_SRV09_1.html", TestApp.ReportHtml().Replace("<h1>Diagnóstico - SRV01</h1>", "").Replace("<strong>Servidor:</strong> SRV01", ""));
+        app.WriteReport(TestApp.Today, "diagnostico_SRV09_1.html", TestApp.ReportHtml().Replace("<h1>Diagnóstico - SRV01</h1>", "").Replace("<strong>Servidor:</strong> SRV01", ""));
 
         var report = service.GetByFileName("../x/diagnostico_SRV09_1.html")!;
         Assert.Equal("SRV09", report.Server);

@@ -12,6 +12,7 @@ namespace PeldaTia.Tests;
 public sealed class TestApp(string? uploadToken = "tok") : WebApplicationFactory<Program>
 {
     public const string Password = "clave-secreta";
+    public static readonly string Today = DateTime.Today.ToString("yyyyMMdd");
 
     public string Root { get; } = Directory.CreateTempSubdirectory("peldatia-").FullName;
     public string ReportsRoot => Path.Combine(Root, "reports");
@@ -48,6 +49,14 @@ public sealed class TestApp(string? uploadToken = "tok") : WebApplicationFactory
         var response = await PostLoginAsync(client, Password);
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         return client;
+    }
+
+    /// <summary>Uploads <see cref="ReportHtml"/> under the given name with the given token.</summary>
+    public static Task<HttpResponseMessage> UploadAsync(HttpClient client, string fileName, string token)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, $"/api/upload-report?fileName={fileName}") { Content = new StringContent(ReportHtml()) };
+        request.Headers.Add("X-Upload-Token", token);
+        return client.SendAsync(request);
     }
 
     public string WriteReport(string day, string fileName, string html)
