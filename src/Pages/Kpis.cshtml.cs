@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using PeldaTia.Models;
@@ -133,7 +134,7 @@ public sealed class KpisModel(IDiagnosticReportService service) : PageModel
         }
 
         var percent = Math.Clamp(value.Value / max * 100, 0, 100);
-        return $"{percent:0.##}%";
+        return percent.ToString("0.##", CultureInfo.InvariantCulture) + "%";
     }
 
     private static double Average(IEnumerable<double?> values)

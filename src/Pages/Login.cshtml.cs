@@ -25,9 +25,9 @@ public sealed class LoginModel : PageModel
 
     public async Task<IActionResult> OnPostAsync()
     {
-        // A blank or whitespace-only configured password lets any submitted value sign in;
-        // otherwise the match must be exact and case-sensitive.
-        if (string.IsNullOrWhiteSpace(_options.AccessPassword) || Password == _options.AccessPassword)
+        // A blank or whitespace-only configured password lets no one sign in; otherwise the
+        // match must be exact and case-sensitive.
+        if (!string.IsNullOrWhiteSpace(_options.AccessPassword) && Password == _options.AccessPassword)
         {
             var identity = new ClaimsIdentity([new Claim(ClaimTypes.Name, "monitor")], "Cookies");
             // A non-persistent cookie lasts only for the browser session.

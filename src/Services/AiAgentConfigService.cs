@@ -71,6 +71,7 @@ public class AiAgentConfigService : IAiAgentConfigService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error writing ai_settings.json to {Path}.", _configFilePath);
+            throw;
         }
     }
 }

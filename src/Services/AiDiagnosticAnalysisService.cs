@@ -396,7 +396,7 @@ public partial class AiDiagnosticAnalysisService(
                 return [];
             }
 
-            workingSegment = segment[startMatch.Index..];
+            workingSegment = startMatch.Value;
         }
 
         var values = new List<string>();
@@ -442,6 +442,16 @@ public partial class AiDiagnosticAnalysisService(
         {
             using var document = JsonDocument.Parse(rawResponse);
             var root = document.RootElement;
+            // A chat-completions reply carries the model's JSON text in choices[0].message.content.
+            var choices = TryGetPropertyIgnoreCase(root, "choices");
+            var message = choices?.ValueKind == JsonValueKind.Array && choices.Value.GetArrayLength() > 0 ? TryGetPropertyIgnoreCase(choices.Value[0], "message") : null;
+            var content = message is null ? null : TryGetStringProperty(message.Value, "content");
+            using var contentDocument = content is null ? null : JsonDocument.Parse(content);
+            if (contentDocument?.RootElement.ValueKind == JsonValueKind.Object)
+            {
+                root = contentDocument.RootElement;
+            }
+
             var status = TryGetStringProperty(root, "Status") ?? TryGetStringProperty(root, "status");
             var container = TryGetPropertyIgnoreCase(root, "BusinessData") ?? TryGetPropertyIgnoreCase(root, "businessData");
 

@@ -369,7 +369,7 @@ public sealed partial class DiagnosticReportService : IDiagnosticReportService
             .Replace("Ã³", "ó")
             .Replace("Ã¡", "á")
             .Replace("Ã©", "é")
-            .Replace("Ãí", "í")
+            .Replace("Ã\u00AD", "í")
             .Replace("Ãº", "ú")
             .Replace("mÃ¡s", "más");
     }

@@ -1,7 +1,8 @@
 // Stand-in for the outside AI endpoint (an OpenAI-style chat-completions server), so that the
 // program's AI analysis can run on this machine. It is no model: for POST /v1/chat/completions it
 // reads the "Error Data" JSON of the user message, finds the URLs and e-mail addresses in each
-// column's Data, and answers {"Status":"SUCCESS","BusinessData":{"<column>":[found values]}}.
+// column's Data, and answers as a chat completion whose message content is the JSON text
+// {"Status":"SUCCESS","BusinessData":{"<column>":[found values]}}.
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -35,7 +36,8 @@ app.MapPost("/v1/chat/completions", async (HttpRequest request) =>
         businessData[column.GetProperty("AgentResponseCl").GetString() ?? string.Empty] = values;
     }
 
-    return Results.Json(new { Status = "SUCCESS", BusinessData = businessData }, new JsonSerializerOptions());
+    var content = JsonSerializer.Serialize(new { Status = "SUCCESS", BusinessData = businessData });
+    return Results.Json(new { choices = new[] { new { index = 0, message = new { role = "assistant", content }, finish_reason = "stop" } } });
 });
 
 app.Run();

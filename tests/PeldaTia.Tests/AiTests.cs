@@ -47,12 +47,13 @@ public class AiTests
     }
 
     [Fact]
-    public async Task Analysis_SendsReportTextAsColumnZero_AndReturnsBusinessData()
+    public async Task Analysis_SendsReportTextAsColumnZero_AndReturnsBusinessDataFromTheReply()
     {
         using var app = new TestApp();
         var html = TestApp.ReportHtml();
         app.WriteReport(TestApp.Today, "srv01.html", html);
-        var endpoint = new RecordingHandler("""{"Status":"SUCCESS","BusinessData":{"0":["ops@contoso.com"]}}""");
+        app.WriteReport(TestApp.Today, "srv02.html", TestApp.ReportHtml(extra: """<pre>PXP to AP: r -> LIST<LGMR<GMR<LEMR<EMR<"2"!<LGMR "2"> LCBR<CBR<"b1">> LFKBB<FKBB<"k1">> LFKAB<FKAB<"a1">> </LGMR>; >>>>></pre>"""));
+        var endpoint = new RecordingHandler("""{"choices":[{"message":{"role":"assistant","content":"{\"Status\":\"SUCCESS\",\"BusinessData\":{\"0\":[\"ops@contoso.com\"]}}"}}]}""");
         using var withEndpoint = app.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
             s.AddHttpClient(Options.DefaultName).ConfigurePrimaryHttpMessageHandler(() => endpoint)));
         var client = withEndpoint.CreateClient(new() { AllowAutoRedirect = false });
@@ -71,6 +72,12 @@ public class AiTests
         Assert.Equal(html, column.GetProperty("Data")[0].GetString());
         Assert.True(File.Exists(Path.Combine(app.Root, "monitor", "srv01.json")));
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("/api/ai/analysis?file=nada.html", null)).StatusCode);
+
+        await client.PostAsync("/api/ai/analysis?file=srv02.html", null);
+        content = JsonDocument.Parse(endpoint.Body!).RootElement.GetProperty("messages")[1].GetProperty("content").GetString()!;
+        var rows = JsonDocument.Parse(content[(content.IndexOf("Error Data:") + 11)..]).RootElement.GetProperty("AgentResponseColumns")[0].GetProperty("RepeatingRows");
+        Assert.Equal(["b1"], rows.GetProperty("CustomerBankRowContent").EnumerateArray().Select(v => v.GetString()));
+        Assert.Equal(["k1"], rows.GetProperty("FilterKeyWordPairBRowContent").EnumerateArray().Select(v => v.GetString()));
     }
 
     [Fact]

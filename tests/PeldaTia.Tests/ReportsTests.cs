@@ -10,6 +10,11 @@ public class ReportsTests
     [Fact]
     public async Task Login_RejectsWrongPassword_AndSignsInToLocalReturnUrlOnly()
     {
+        using (var unset = new TestApp(accessPassword: ""))
+        {
+            Assert.Equal(HttpStatusCode.OK, (await TestApp.PostLoginAsync(unset.CreateNoRedirectClient(), "cualquiera")).StatusCode);
+        }
+
         using var app = new TestApp();
         var client = app.CreateNoRedirectClient();
 

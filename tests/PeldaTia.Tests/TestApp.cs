@@ -9,7 +9,7 @@ namespace PeldaTia.Tests;
 /// <summary>
 /// The program as Program.cs joins it, with its reports and content root in a temporary folder.
 /// </summary>
-public sealed class TestApp(string? uploadToken = "tok") : WebApplicationFactory<Program>
+public sealed class TestApp(string? uploadToken = "tok", string? accessPassword = TestApp.Password) : WebApplicationFactory<Program>
 {
     public const string Password = "clave-secreta";
     public static readonly string Today = DateTime.Today.ToString("yyyyMMdd");
@@ -24,7 +24,7 @@ public sealed class TestApp(string? uploadToken = "tok") : WebApplicationFactory
         {
             ["MonitorOptions:ReportsRoot"] = ReportsRoot,
             ["MonitorOptions:UploadToken"] = uploadToken,
-            ["MonitorOptions:AccessPassword"] = Password,
+            ["MonitorOptions:AccessPassword"] = accessPassword,
             ["MonitorOptions:RetentionDays"] = "7",
         }));
     }
