@@ -66,18 +66,23 @@ public class AiTests
         Assert.Equal("0", item.GetProperty("ColumnNo").GetString());
         Assert.Equal("ops@contoso.com", item.GetProperty("Data")[0].GetString());
 
-        var content = JsonDocument.Parse(endpoint.Body!).RootElement.GetProperty("messages")[1].GetProperty("content").GetString()!;
-        var column = Assert.Single(JsonDocument.Parse(content[(content.IndexOf("Error Data:") + 11)..]).RootElement.GetProperty("AgentResponseColumns").EnumerateArray());
+        var column = Assert.Single(SentColumns().EnumerateArray());
         Assert.Equal("0", column.GetProperty("AgentResponseCl").GetString());
         Assert.Equal(html, column.GetProperty("Data")[0].GetString());
         Assert.True(File.Exists(Path.Combine(app.Root, "monitor", "srv01.json")));
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("/api/ai/analysis?file=nada.html", null)).StatusCode);
 
         await client.PostAsync("/api/ai/analysis?file=srv02.html", null);
-        content = JsonDocument.Parse(endpoint.Body!).RootElement.GetProperty("messages")[1].GetProperty("content").GetString()!;
-        var rows = JsonDocument.Parse(content[(content.IndexOf("Error Data:") + 11)..]).RootElement.GetProperty("AgentResponseColumns")[0].GetProperty("RepeatingRows");
+        var rows = SentColumns()[0].GetProperty("RepeatingRows");
         Assert.Equal(["b1"], rows.GetProperty("CustomerBankRowContent").EnumerateArray().Select(v => v.GetString()));
         Assert.Equal(["k1"], rows.GetProperty("FilterKeyWordPairBRowContent").EnumerateArray().Select(v => v.GetString()));
+
+        // The data columns of the last request that reached the endpoint.
+        JsonElement SentColumns()
+        {
+            var content = JsonDocument.Parse(endpoint.Body!).RootElement.GetProperty("messages")[1].GetProperty("content").GetString()!;
+            return JsonDocument.Parse(content[(content.IndexOf("Error Data:") + 11)..]).RootElement.GetProperty("AgentResponseColumns");
+        }
     }
 
     [Fact]
