@@ -69,7 +69,6 @@ public sealed class KpisModel(IDiagnosticReportService service) : PageModel
             .ToList();
         LastReportAt = Reports
             .Select(r => (DateTime?)(r.GeneratedAt ?? r.FileModifiedAt))
-            .Cast<DateTime?>()
             .OrderByDescending(d => d)
             .FirstOrDefault();
 

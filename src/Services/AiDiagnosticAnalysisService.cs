@@ -130,9 +130,9 @@ public partial class AiDiagnosticAnalysisService(
         }
 
         foreach (var metric in responseIdentifierMetrics.Where(metric =>
-                     int.TryParse(metric.AgentResponseCl, out _) && !dataColumns.ContainsKey(metric.AgentResponseCl!)))
+                     int.TryParse(metric.AgentResponseCl, out _) && !dataColumns.ContainsKey(metric.AgentResponseCl)))
         {
-            dataColumns[metric.AgentResponseCl!] = new List<string>();
+            dataColumns[metric.AgentResponseCl] = new List<string>();
         }
 
         var agentResponseColumns = dataColumns
@@ -153,7 +153,6 @@ public partial class AiDiagnosticAnalysisService(
             })
             .ToList();
 
-        var requestFileName = finalErrorFile;
         var incompleteErrorMetric = new
         {
             FileName = finalErrorFile,
@@ -179,7 +178,7 @@ public partial class AiDiagnosticAnalysisService(
             max_tokens = 4000
         };
 
-        var artifactPath = Path.Combine(artifactDirectory, $"{Path.GetFileNameWithoutExtension(requestFileName!)}.json");
+        var artifactPath = Path.Combine(artifactDirectory, $"{Path.GetFileNameWithoutExtension(finalErrorFile)}.json");
         Directory.CreateDirectory(artifactDirectory);
         await File.WriteAllTextAsync(artifactPath, JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true }), cancellationToken);
 
@@ -194,8 +193,7 @@ public partial class AiDiagnosticAnalysisService(
         using var response = await httpClient.SendAsync(request, cancellationToken);
         response.EnsureSuccessStatusCode();
 
-        var rawResponse = await response.Content.ReadAsStringAsync(cancellationToken);
-        return rawResponse;
+        return await response.Content.ReadAsStringAsync(cancellationToken);
     }
 
     private string GetConfiguredModel()

@@ -101,7 +101,6 @@ public sealed partial class DiagnosticReportService : IDiagnosticReportService
     private DiagnosticReport ParseReport(string path)
     {
         var html = File.ReadAllText(path);
-        var text = Decode(RemoveTags(html));
         var metrics = ExtractMetricCards(html);
         var alerts = ExtractListAfterHeading(html, "Alertas");
         var recommendations = ExtractListAfterHeading(html, "Recomendaciones automáticas");
