@@ -153,7 +153,7 @@ public partial class AiDiagnosticAnalysisService(
             })
             .ToList();
 
-        var incompleteErrorMetric = new
+        var errorData = new
         {
             FileName = finalErrorFile,
             AgentResponseColumns = agentResponseColumns
@@ -171,7 +171,7 @@ public partial class AiDiagnosticAnalysisService(
             messages = new[]
             {
                 new { role = "system", content = prompt ?? "You are an AI diagnostic assistant." },
-                new { role = "user", content = $"{backgroundPrompt}\n\nError Data:\n{JsonSerializer.Serialize(incompleteErrorMetric)}" }
+                new { role = "user", content = $"{backgroundPrompt}\n\nError Data:\n{JsonSerializer.Serialize(errorData)}" }
             },
             stream = false,
             temperature = 0.2,
